@@ -66,7 +66,7 @@ namespace ScrapperPlus
             return null;
         }
 
-        private static bool IsScrapperPicker(PickupPickerController picker)
+        internal static bool IsScrapperPicker(PickupPickerController picker)
         {
             if (!picker)
             {
