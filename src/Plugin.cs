@@ -1,16 +1,10 @@
 using BepInEx;
 using HarmonyLib;
 using RoR2;
-using RoR2.Networking;
-using RoR2.UI;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.UI;
-using static UnityEngine.UI.Button;
-using Object = UnityEngine.Object;
 
 namespace ScrapperPlus
 {

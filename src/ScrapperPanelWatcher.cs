@@ -1,16 +1,7 @@
-using BepInEx.Logging;
-using HarmonyLib;
 using RoR2;
-using RoR2.Networking;
 using RoR2.UI;
 using System;
-using System.Reflection.Emit;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.Networking;
-using UnityEngine.UI;
-using static UnityEngine.UI.Button;
 using Object = UnityEngine.Object;
 
 namespace ScrapperPlus

@@ -132,8 +132,3 @@ namespace RoR2.UI
         }
     }
 }
-
-namespace RoR2.Networking
-{
-    internal class NetworkManagerSystem { }
-}

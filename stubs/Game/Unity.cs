@@ -143,12 +143,6 @@ namespace UnityEngine.EventSystems
 namespace UnityEngine.UI
 {
     public class Text : MonoBehaviour { public string text { get; set; } }
-    public class Button : MonoBehaviour { }
-}
-
-namespace UnityEngine.Events
-{
-    public class UnityEvent { }
 }
 
 namespace UnityEngine.Networking
