@@ -12,11 +12,11 @@ using Object = UnityEngine.Object;
 
 // One class, so its tests run one at a time: each loads the plug-in as BepInEx does and ends by clearing the scene.
 // The plug-in's statics live on, as in the game, so each test sets the count it needs through the row.
-public class JobTests : IDisposable
+public class ScrapperPlusTests : IDisposable
 {
     private readonly StringWriter log = new StringWriter();
 
-    public JobTests()
+    public ScrapperPlusTests()
     {
         Console.SetOut(log);
         Start.LoadPlugin("ScrapperPlus");
